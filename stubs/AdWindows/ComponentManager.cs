@@ -1,0 +1,38 @@
+// Stand-in for Revit's AdWindows assembly: the ribbon's tabs, as SpoolUi.ActivateTab reaches them.
+using System.Collections.Generic;
+
+namespace Autodesk.Windows
+{
+    public static class ComponentManager
+    {
+        public static RibbonControl Ribbon { get; } = new RibbonControl();
+    }
+
+    public class RibbonControl
+    {
+        public List<RibbonTab> Tabs { get; } = new List<RibbonTab>();
+
+        public RibbonTab ActiveTab
+        {
+            get { return Tabs.Find(t => t.IsActive); }
+        }
+    }
+
+    public class RibbonTab
+    {
+        bool _active;
+        public string Id { get; set; }
+        public string Title { get; set; }
+
+        // One tab is in front at a time: bringing one forward sends the others back.
+        public bool IsActive
+        {
+            get { return _active; }
+            set
+            {
+                if (value) foreach (var t in ComponentManager.Ribbon.Tabs) t._active = false;
+                _active = value;
+            }
+        }
+    }
+}
