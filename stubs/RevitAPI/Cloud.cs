@@ -183,6 +183,7 @@ namespace Autodesk.Revit.DB
         LinkLoadResult Load(string what, Action change)
         {
             bool found = false;
+            var before = Status;
             bool stood = Doc.Internal(what + " " + Name, () =>
             {
                 Doc.Modify(this);
@@ -191,7 +192,7 @@ namespace Autodesk.Revit.DB
                 L.Unloaded = false;
                 Status = found ? LinkedFileStatus.Loaded : LinkedFileStatus.NotFound;
             });
-            if (!stood) Status = LinkedFileStatus.NotFound;
+            if (!stood) Status = before;
             StandIn.Print(what + " " + Name + ": " + Status);
             return new LinkLoadResult(!found ? LinkLoadResultType.LinkNotFound : stood ? LinkLoadResultType.LinkLoaded : LinkLoadResultType.LinkNotLoaded);
         }

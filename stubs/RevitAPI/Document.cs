@@ -80,6 +80,9 @@ namespace Autodesk.Revit.DB
         internal Guid? CloudProject, CloudModel;
         internal bool Detached, Closed;
         internal Transaction Tx;
+        // The elements as the central model (the file or cloud model) held them when this model
+        // was opened or last synced, by id: what others changed since then comes in at a sync.
+        Dictionary<long, string> _central;
         bool _internalWork;
         readonly List<FailureMessageAccessor> _posted = new List<FailureMessageAccessor>();
 
@@ -96,6 +99,7 @@ namespace Autodesk.Revit.DB
             var config = o.Worksets;
             foreach (var w in F.Worksets)
                 WorksetOpen[w.Id] = config == null || config.IsOpen(new WorksetId(w.Id));
+            _central = Json(F.Elements);
             foreach (var d in F.Elements) Add(d);
         }
 
@@ -264,7 +268,7 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("The file " + path + " already exists");
             if (IsWorkshared && (options.Worksharing == null || !options.Worksharing.SaveAsCentral))
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("A workshared model can only be saved to a file as a central model");
-            ToFile().Write(path);
+            WriteCentral(path);
             LocalPath = Path.GetFullPath(path);
             CloudProject = CloudModel = null;
             Detached = false;
@@ -279,7 +283,7 @@ namespace Autodesk.Revit.DB
             var model = Guid.NewGuid();
             F.Title = modelName;
             CloudProject = projectId; CloudModel = model; Detached = false; LocalPath = null;
-            ToFile().Write(ModelPathUtils.CloudFile(projectId, model));
+            WriteCentral(ModelPathUtils.CloudFile(projectId, model));
             StandIn.Print("Saved " + modelName + " to the cloud as " + projectId + "/" + model + " (folder " + folderId + ")");
         }
 
@@ -297,7 +301,7 @@ namespace Autodesk.Revit.DB
             foreach (var w in F.Worksets) WorksetOpen[w.Id] = true;
             int first = F.Worksets.Last(w => w.Kind == "UserWorkset").Id;
             foreach (var e in Els.Values.Where(x => x.D.Workset == 0)) e.D.Workset = first;
-            ToFile().Write(ModelPathUtils.CloudFile(CloudProject.Value, CloudModel.Value));
+            WriteCentral(ModelPathUtils.CloudFile(CloudProject.Value, CloudModel.Value));
             StandIn.Print("Cloud worksharing turned on for " + Title);
         }
 
@@ -306,9 +310,38 @@ namespace Autodesk.Revit.DB
             if (!IsWorkshared || Detached || (CloudModel == null && LocalPath == null))
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("This model has no central model to synchronize with");
             if (Tx != null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("A transaction is open");
-            ToFile().Write(CloudModel != null ? ModelPathUtils.CloudFile(CloudProject.Value, CloudModel.Value) : LocalPath);
+            string file = CloudModel != null ? ModelPathUtils.CloudFile(CloudProject.Value, CloudModel.Value) : LocalPath;
+            // Reload latest first: what others changed in the central since this model was opened
+            // comes in as Revit's own work, posting its failures; an error left standing stops
+            // the sync. Then this model is written back.
+            var theirs = File.Exists(file) ? ModelFile.Read(file).Elements : new List<ElementData>();
+            var now = Json(theirs);
+            bool stood = Internal("Synchronizing " + Title, () =>
+            {
+                foreach (var d in theirs.Where(x => { string was; return !_central.TryGetValue(x.Id, out was) || was != now[x.Id]; }))
+                {
+                    Element mine;
+                    if (Els.TryGetValue(d.Id, out mine)) mine.D = d; else mine = Add(d);
+                    Modify(mine);
+                }
+                foreach (var id in _central.Keys.Where(k => !now.ContainsKey(k) && Els.ContainsKey(k)).ToList()) { Modify(Els[id]); Els.Remove(id); }
+            });
+            if (!stood) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Revit couldn't synchronize " + Title + ": the changes from the central model posted an error that wasn't resolved");
+            WriteCentral(file);
             StandIn.Print("Synchronized " + Title + " with central" + (options != null && options.Relinquish != null && options.Relinquish.All ? ", relinquishing everything" : "")
                 + (options != null && !string.IsNullOrEmpty(options.Comment) ? ": " + options.Comment : ""));
+        }
+
+        static Dictionary<long, string> Json(List<ElementData> els)
+        {
+            return els.ToDictionary(d => d.Id, d => JsonConvert.SerializeObject(d, ModelFile.Settings));
+        }
+
+        void WriteCentral(string file)
+        {
+            var f = ToFile();
+            f.Write(file);
+            _central = Json(f.Elements);
         }
 
         public string GetCloudModelUrn()

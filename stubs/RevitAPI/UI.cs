@@ -130,7 +130,7 @@ namespace Autodesk.Revit.UI
                 var e = new TaskDialogShowingEventArgs(id, msg);
                 var h = DialogBoxShowing;
                 if (h != null) h(this, e);
-                StandIn.Print("Dialog " + id + ": " + msg + " -> " + (e.Result != 0 ? "the add-in answered " + e.Result : "closed"));
+                StandIn.Print("Dialog " + id + ": " + msg + " -> " + (e.Result != 0 ? "the add-in answered " + (TaskDialogResult)e.Result : "closed"));
                 return e.Result;
             };
         }
