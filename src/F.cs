@@ -62,6 +62,7 @@ namespace SelreRel
                 // The edit right persists between sessions through the stored setting; anything
                 // but "1" means look only.
                 CanEdit = SpoolUi.ReadSetting("claude_edit") == "1";
+                ShowEdit();
                 _event = ExternalEvent.Create(new Handler());
                 // a key only this Revit knows; the session file hands it to the local agent
                 var key = new byte[24];

@@ -1,4 +1,5 @@
 // Stand-in for Revit's AdWindows assembly: the ribbon's tabs, as SpoolUi.ActivateTab reaches them.
+// The tab that comes to the front is printed, as a user would see it.
 using System.Collections.Generic;
 
 namespace Autodesk.Windows
@@ -30,6 +31,7 @@ namespace Autodesk.Windows
             get { return _active; }
             set
             {
+                if (value && !_active) { System.Console.Out.WriteLine("Ribbon tab in front: " + Title); System.Console.Out.Flush(); }
                 if (value) foreach (var t in ComponentManager.Ribbon.Tabs) t._active = false;
                 _active = value;
             }

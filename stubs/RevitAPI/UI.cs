@@ -167,12 +167,13 @@ namespace Autodesk.Revit.UI
         {
             var ui = UiDocs.First(u => u.Document == v.Document);
             var before = ui.Document.ActiveView;
+            bool changed = before != v || Active != ui || !ui.OpenViews.Contains(v.D.Id);
             Active = ui;
             ui.Document.F.ActiveView = v.D.Id;
             if (!ui.OpenViews.Contains(v.D.Id)) ui.OpenViews.Add(v.D.Id);
             StandIn.Print("Active view: " + v.Name);
             var h = ViewActivated;
-            if (h != null) h(this, new ViewActivatedEventArgs(v.Document, before, v));
+            if (h != null && changed) h(this, new ViewActivatedEventArgs(v.Document, before, v));
         }
 
         internal void Forget(Document doc)
@@ -366,11 +367,12 @@ namespace Autodesk.Revit.UI.Selection
         // Selecting brings Revit's Modify tab to the front, as Revit does.
         public void SetElementIds(ICollection<ElementId> ids)
         {
+            var before = GetElementIds();
             _ids = ids.Where(i => _doc.GetElement(i) != null).Distinct().ToList();
-            StandIn.Print("Selected " + _ids.Count + " element" + (_ids.Count == 1 ? "" : "s"));
+            StandIn.Print("Selected " + _ids.Count + " element" + (_ids.Count == 1 ? "" : "s") + (_ids.Count > 0 ? ": " + string.Join(", ", _ids.OrderBy(i => i.Value)) : ""));
             if (_ids.Count > 0)
                 foreach (var t in Autodesk.Windows.ComponentManager.Ribbon.Tabs) if (t.Id == "Modify") t.IsActive = true;
-            _app.RaiseSelectionChanged(_doc);
+            if (before.Count != _ids.Count || before.Except(_ids).Any()) _app.RaiseSelectionChanged(_doc);
         }
     }
 }

@@ -24,6 +24,8 @@ namespace Halo.Tests
         public readonly string Addins, Cloud;
         readonly Process _p;
         readonly StringBuilder _out = new StringBuilder();
+        readonly Dictionary<string, string> _env;
+        readonly string[] _models;
 
         static string FindRoot()
         {
@@ -36,13 +38,19 @@ namespace Halo.Tests
 
         /// <param name="env">settings for this Revit (HALO_JOB, REVIT_STANDIN_USER …); HOME and the
         /// cloud folder are fresh for each run.</param>
-        public RevitProcess(Dictionary<string, string> env = null, params string[] models)
+        public RevitProcess(Dictionary<string, string> env = null, params string[] models) : this(null, env, models) { }
+
+        RevitProcess(string home, Dictionary<string, string> env, string[] models)
         {
+            if (home != null) Home = home;
+            _env = env;
+            _models = models;
             Addins = Path.Combine(Home, "addins");
             Cloud = Path.Combine(Home, "cloud");
             Directory.CreateDirectory(Addins);
             Directory.CreateDirectory(Cloud);
-            foreach (string f in new[] { "Halo.dll", "Halo.addin" }) File.Copy(Path.Combine(Root, "bin", f), Path.Combine(Addins, f));
+            foreach (string f in new[] { "Halo.dll", "Halo.addin" })
+                if (!File.Exists(Path.Combine(Addins, f))) File.Copy(Path.Combine(Root, "bin", f), Path.Combine(Addins, f));
             var si = new ProcessStartInfo("mono", "\"" + Path.Combine(Root, "stubs", "Revit", "bin", "Revit.exe") + "\" \"" + Addins + "\""
                 + string.Concat(models.Select(m => " \"" + m + "\"")))
             {
@@ -94,6 +102,16 @@ namespace Halo.Tests
         }
 
         public bool HasExited { get { return _p.HasExited; } }
+
+        /// <summary>Quits this Revit and starts another on the same add-ins folder (what the add-in
+        /// saved beside Halo.dll stays), with the same settings and models. Dispose the new one
+        /// first: it deletes the folder.</summary>
+        public RevitProcess Restart()
+        {
+            Do("quit", "Revit closed");
+            _p.WaitForExit();
+            return new RevitProcess(Home, _env, _models);
+        }
 
         /// <summary>Runs a job ticket through Revit, as Halo's desktop app does, and returns the
         /// progress file once Revit has exited.</summary>
