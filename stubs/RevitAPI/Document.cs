@@ -93,9 +93,10 @@ namespace Autodesk.Revit.DB
                 Detached = true;
                 if (o.DetachFromCentralOption == DetachFromCentralOption.DetachAndDiscardWorksets) F.Workshared = false;
             }
+            // Only user worksets can be closed; the others (link types, families, views) stay open.
             var config = o.Worksets;
             foreach (var w in F.Worksets)
-                WorksetOpen[w.Id] = config == null || config.IsOpen(new WorksetId(w.Id));
+                WorksetOpen[w.Id] = config == null || w.Kind != "UserWorkset" || config.IsOpen(new WorksetId(w.Id));
             foreach (var d in F.Elements) Add(d);
         }
 

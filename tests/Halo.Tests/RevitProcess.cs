@@ -36,12 +36,16 @@ namespace Halo.Tests
 
         /// <param name="env">settings for this Revit (HALO_JOB, REVIT_STANDIN_USER …); HOME and the
         /// cloud folder are fresh for each run.</param>
-        public RevitProcess(Dictionary<string, string> env = null, params string[] models)
+        public RevitProcess(Dictionary<string, string> env = null, params string[] models) : this(env, null, models) { }
+
+        /// <param name="seed">called with the cloud folder before Revit starts (see SeedCloud).</param>
+        RevitProcess(Dictionary<string, string> env, Action<string> seed, string[] models)
         {
             Addins = Path.Combine(Home, "addins");
             Cloud = Path.Combine(Home, "cloud");
             Directory.CreateDirectory(Addins);
             Directory.CreateDirectory(Cloud);
+            if (seed != null) seed(Cloud);
             foreach (string f in new[] { "Halo.dll", "Halo.addin" }) File.Copy(Path.Combine(Root, "bin", f), Path.Combine(Addins, f));
             var si = new ProcessStartInfo("mono", "\"" + Path.Combine(Root, "stubs", "Revit", "bin", "Revit.exe") + "\" \"" + Addins + "\""
                 + string.Concat(models.Select(m => " \"" + m + "\"")))
@@ -97,20 +101,31 @@ namespace Halo.Tests
 
         /// <summary>Runs a job ticket through Revit, as Halo's desktop app does, and returns the
         /// progress file once Revit has exited.</summary>
-        public static string Job(string ticket, Dictionary<string, string> env = null, Action<RevitProcess> during = null)
+        public static string Job(string ticket, Dictionary<string, string> env = null, Action<RevitProcess> during = null, Action<string> seed = null)
         {
             string dir = Path.Combine(Path.GetTempPath(), "halo-job-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(dir);
             string path = Path.Combine(dir, "job.txt");
             File.WriteAllText(path, ticket);
             var all = new Dictionary<string, string>(env ?? new Dictionary<string, string>()) { { "HALO_JOB", path } };
-            using (var r = new RevitProcess(all))
+            using (var r = new RevitProcess(all, seed, new string[0]))
             {
                 if (during != null) during(r);
                 r.WaitForExit();
                 Assert.Contains("Revit closed", r.Output);
             }
             return File.ReadAllText(Path.Combine(dir, "job.progress.txt"));
+        }
+
+        /// <summary>A seed for Job: puts a model file in the cloud folder as the cloud model
+        /// <paramref name="model"/> of project <paramref name="project"/>. Seeds add up with +.</summary>
+        public static Action<string> SeedCloud(string project, string model, string file)
+        {
+            return cloud =>
+            {
+                Directory.CreateDirectory(Path.Combine(cloud, project));
+                File.Copy(file, Path.Combine(cloud, project, model + ".json"));
+            };
         }
 
         /// <summary>The RESULT line's fields: status, message, details.</summary>
