@@ -260,9 +260,9 @@ namespace SelreRel
         }
         /// <summary>
         /// Entries are found by pattern, not parsed as JSON; keys must appear in the order kind,
-        /// name, color and the colour must be six hex digits, or the entry is ignored.
+        /// name, color and the colour must be '#' and six hex digits, or the entry is ignored.
         /// </summary>
-        private static readonly Regex Entry = new Regex("\\{\\s*\"kind\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"\\s*,\\s*\"name\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"\\s*,\\s*\"color\"\\s*:\\s*\"([0-9a-fA-F]{6})\"");
+        private static readonly Regex Entry = new Regex("\\{\\s*\"kind\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"\\s*,\\s*\"name\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"\\s*,\\s*\"color\"\\s*:\\s*\"(#[0-9a-fA-F]{6})\"");
 
         public static Dictionary<string, string> LoadStandard(string path)
         {
