@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Autodesk.Revit.DB;
+using View = Autodesk.Revit.DB.View;
+using SelreRel;
+using Xunit;
+
+namespace Halo.Tests
+{
+    /// U7 System Colors (its window driven through its own controls, under Xvfb) and U9 Show Claude.
+    public class SysColorsTests
+    {
+        static Document Open() { return new Autodesk.Revit.ApplicationServices.Application().OpenDocumentFile(ModelPathUtils.ConvertUserVisiblePathToModelPath(RevitProcess.Model("syscolors-plant.json")), new OpenOptions()); }
+        static View ViewNamed(Document d, string n) { return new FilteredElementCollector(d).OfClass(typeof(View)).Cast<View>().Single(v => v.Name == n); }
+        static T Named<T>(Document d, string n) where T : Element { return new FilteredElementCollector(d).OfClass(typeof(T)).Cast<T>().SingleOrDefault(e => e.Name == n); }
+        static SysRow Row(List<SysRow> rows, string name) { return rows.Single(r => r.Name == name); }
+
+        static string OneDrive()
+        {
+            string d = Path.Combine(Path.GetTempPath(), "halo-od-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(Path.Combine(d, "Halo Software"));
+            return d;
+        }
+
+        // The window the command opens (SysColorsForm is internal), shown and left to the test's hands.
+        static Form Window(Document doc)
+        {
+            Type t = typeof(SysColors).Assembly.GetType("SelreRel.SysColorsForm", true);
+            var f = (Form)Activator.CreateInstance(t, doc, doc.ActiveView);
+            f.Show();
+            Application.DoEvents();
+            return f;
+        }
+        static List<SysRow> Rows(Form f) { return (List<SysRow>)f.GetType().GetProperty("Rows").GetValue(f); }
+        static IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))); }
+        static void Press(Form f, string text) { All(f).OfType<Button>().Single(b => b.Text == text).PerformClick(); Application.DoEvents(); }
+
+        [Fact]
+        public void SystemColorsWindowColoursTypesAndServicesAndKeepsTheStandard()
+        {
+            string od = OneDrive(), was = Environment.GetEnvironmentVariable("OneDrive");
+            Environment.SetEnvironmentVariable("OneDrive", od);
+            try
+            {
+                Document doc = Open();
+                Form f = Window(doc);
+                Assert.Equal(new[] { "Piping Chilled Water 2", "Duct Supply Air 1", "Fabrication Domestic Cold 2", "Fabrication Exhaust 1" },
+                    Rows(f).Select(r => r.Kind + " " + r.Name + " " + r.Parts));
+                All(f).OfType<CheckBox>().Single().Checked = true;
+                Assert.Equal(new[] { "Chilled Water", "Domestic Hot Water", "Return Air", "Supply Air", "Domestic Cold", "Exhaust", "Supply" }, Rows(f).Select(r => r.Name));
+                Row(Rows(f), "Chilled Water").New = "#ff0000";
+                Row(Rows(f), "Exhaust").New = "#0000a0";
+                Press(f, "Save as standard");
+                Assert.Contains("{\"kind\": \"Fabrication\", \"name\": \"Exhaust\", \"color\": \"#0000a0\"}", File.ReadAllText(Path.Combine(od, "Halo Software", "System Colors.json")));
+                List<SysRow> rows = Rows(f);
+                Press(f, "Apply");
+                Assert.True((bool)f.GetType().GetField("ApplyNow").GetValue(f));
+                Assert.Equal(DialogResult.OK, f.DialogResult);
+
+                string report = SysColors.Apply(doc, doc.ActiveView, rows);
+                Assert.StartsWith("1 system type now use their colour", report);
+                Assert.Contains("1 fabrication service coloured by filter in this view.", report);
+                Material m = Named<Material>(doc, "Halo - Chilled Water");
+                Assert.Equal("#ff0000", SysColors.Hex(m.Color));
+                Assert.False(m.UseRenderAppearanceForShading);
+                var cw = (MEPSystemType)doc.GetElement(new ElementId(10));
+                Assert.Equal(m.Id, cw.MaterialId);
+                Assert.Equal("#ff0000", SysColors.Hex(cw.LineColor));
+                var filter = Named<ParameterFilterElement>(doc, "Halo - Service - Exhaust");
+                Assert.True(doc.ActiveView.GetIsFilterEnabled(filter.Id));
+                Assert.Equal("#0000a0", SysColors.Hex(doc.ActiveView.GetFilterOverrides(filter.Id).SurfaceForegroundPatternColor));
+                // Read back, the applied colours are the rows' current ones
+                Assert.Equal("#0000a0", Row(SysColors.Read(doc, doc.ActiveView, false), "Exhaust").Current);
+
+                // Another model takes the standard's colours
+                Form other = Window(Open());
+                Press(other, "Use standard colours");
+                Assert.Equal("#ff0000", Row(Rows(other), "Chilled Water").New);
+                Assert.Equal("#0000a0", Row(Rows(other), "Exhaust").New);
+                Assert.Null(Row(Rows(other), "Supply Air").New);
+                Press(other, "Close");
+            }
+            finally { Environment.SetEnvironmentVariable("OneDrive", was); Directory.Delete(od, true); }
+        }
+
+        [Fact]
+        public void SystemColorsRefusesAFamily()
+        {
+            using (var r = new RevitProcess(null, RevitProcess.Model("syscolors-family.json")))
+                Assert.Contains("System Colors works in a project, not a family.", r.Do("click HaloSystemColors", "Command SelreRel.SystemColors: Cancelled"));
+        }
+
+        [Fact]
+        public void ApplySkipsRowsWhoseNewColourIsTheCurrentOne()
+        {
+            Document doc = Open();
+            List<SysRow> rows = SysColors.Read(doc, doc.ActiveView, false);
+            Row(rows, "Supply Air").New = "#00FF00";
+            Assert.Equal("Nothing changed.", SysColors.Apply(doc, doc.ActiveView, rows));
+            Row(rows, "Chilled Water").New = "#123456";
+            Assert.StartsWith("1 system type now", SysColors.Apply(doc, doc.ActiveView, rows));
+            Assert.Null(Named<Material>(doc, "Halo - Supply Air"));
+        }
+
+        [Fact]
+        public void SavingTheStandardMergesWithWhatItHolds()
+        {
+            string od = OneDrive(), path = Path.Combine(od, "Halo Software", "System Colors.json");
+            File.WriteAllText(path, "[{\"kind\": \"Piping\", \"name\": \"Steam\", \"color\": \"#AABBCC\"}, {\"kind\": \"Duct\", \"name\": \"Supply Air\", \"color\": \"#111111\"}]");
+            int n = SysColors.SaveStandard(path, new[]
+            {
+                new SysRow { Kind = "duct", Name = "supply air ", Current = "#00ff00" },
+                new SysRow { Kind = "Fabrication", Name = "Exhaust", New = "#0000A0" },
+                new SysRow { Kind = "Piping", Name = "Chilled Water" },
+            });
+            Assert.Equal(2, n);
+            var std = SysColors.LoadStandard(path);
+            Assert.Equal(new[] { "duct|supply air=#00ff00", "fabrication|exhaust=#0000a0", "piping|steam=#aabbcc" }, std.Select(kv => kv.Key + "=" + kv.Value).OrderBy(x => x));
+            Directory.Delete(od, true);
+        }
+
+        [Fact]
+        public void FiltersGoOnTheTemplateOnlyWhenItControlsThem()
+        {
+            Document doc = Open();
+            Assert.Equal("Fab Template", SysColors.Target(doc, ViewNamed(doc, "Level 1 Fab")).Name);
+            Assert.Equal("Level 2", SysColors.Target(doc, ViewNamed(doc, "Level 2")).Name);
+            var rows = SysColors.Read(doc, ViewNamed(doc, "Level 1 Fab"), false);
+            Row(rows, "Domestic Cold").New = "#00aaff";
+            Assert.Contains("in the view template \"Fab Template\"", SysColors.Apply(doc, ViewNamed(doc, "Level 1 Fab"), rows));
+            Assert.Single(ViewNamed(doc, "Fab Template").GetFilters());
+        }
+
+        [Fact]
+        public void ShowClaudeSavesTheViewAndSelectionUnderOneDrive()
+        {
+            string od = OneDrive();
+            try
+            {
+                using (var r = new RevitProcess(new Dictionary<string, string> { { "OneDrive", od } }))
+                {
+                    r.WaitFor("started: Succeeded");
+                    Assert.Contains("Open a model first.", r.Do("click HaloShowClaude", "Command SelreRel.ShowClaude: Cancelled"));
+                    r.Do("open " + RevitProcess.Model("syscolors-plant.json"), "Active view");
+                    r.Do("select 1000 1005", "Selected 2");
+                    string shown = r.Do("click HaloShowClaude", "Command SelreRel.ShowClaude: Succeeded");
+                    string dir = Directory.GetDirectories(Path.Combine(od, "Halo Software", "Claude", "Snapshots")).Single();
+                    Assert.EndsWith(" Level 1 Coordination", dir);
+                    Assert.Contains("The view and the 2 selected elements are saved in: / " + dir, shown);
+                    Assert.Equal(new[] { "snapshot.json", "view.png" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(x => x));
+                    Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(Path.Combine(dir, "view.png")).Take(4));
+                    var snap = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(dir, "snapshot.json")));
+                    Assert.Equal("Plant Room", (string)snap["model"]);
+                    Assert.Equal("Level 1 Coordination", (string)snap["view"]["name"]);
+                    Assert.Equal(2, (int)snap["in_view"]["Pipes"]);
+                    Assert.Equal(new[] { "1000", "1005" }, snap["selected"].Select(e => (string)e["id"]));
+                }
+            }
+            finally { Directory.Delete(od, true); }
+        }
+    }
+}
