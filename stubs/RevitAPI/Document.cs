@@ -241,10 +241,13 @@ namespace Autodesk.Revit.DB
             foreach (var m in fa.All)
                 StandIn.Print("Failure posted: " + m.GetSeverity() + ": " + m.GetDescriptionText() + " -> "
                     + (m.Deleted ? "deleted" : m.Resolved ? "resolved" : m.GetSeverity() == FailureSeverity.Warning ? "shown as a warning" : "not resolved"));
-            foreach (var m in fa.All.Where(x => x.GetSeverity() == FailureSeverity.Warning && !x.Deleted))
-                F.Warnings.Add(new WarningData { Text = m.GetDescriptionText(), Ids = new List<long> { m.ElementId } });
             bool errorLeft = fa.All.Any(m => m.GetSeverity() != FailureSeverity.Warning && !m.Resolved);
-            return result != FailureProcessingResult.ProceedWithRollBack && !errorLeft;
+            bool stands = result != FailureProcessingResult.ProceedWithRollBack && !errorLeft;
+            // A warning left standing stays in the model, unless the change it came with is undone.
+            if (stands)
+                foreach (var m in fa.All.Where(x => x.GetSeverity() == FailureSeverity.Warning && !x.Deleted))
+                    F.Warnings.Add(new WarningData { Text = m.GetDescriptionText(), Ids = new List<long> { m.ElementId } });
+            return stands;
         }
 
         // ---- files and the cloud
