@@ -49,7 +49,6 @@ namespace Autodesk.Revit.DB
         public ElementId(BuiltInCategory c) { Value = (int)c; }
         public ElementId(BuiltInParameter p) { Value = (int)p; }
         public long Value { get; }
-        public int IntegerValue { get { return (int)Value; } }
         public bool Equals(ElementId o) { return !ReferenceEquals(o, null) && o.Value == Value; }
         public override bool Equals(object o) { return Equals(o as ElementId); }
         public override int GetHashCode() { return Value.GetHashCode(); }
@@ -73,7 +72,6 @@ namespace Autodesk.Revit.DB
 
     public class XYZ
     {
-        public static readonly XYZ Zero = new XYZ(0, 0, 0);
         public static readonly XYZ BasisZ = new XYZ(0, 0, 1);
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
         public double X { get; }

@@ -106,9 +106,8 @@ namespace Autodesk.Revit.DB
 
     public class WorksetPreview
     {
-        internal WorksetPreview(WorksetData d) { Id = new WorksetId(d.Id); Name = d.Name; }
+        internal WorksetPreview(WorksetData d) { Id = new WorksetId(d.Id); }
         public WorksetId Id { get; }
-        public string Name { get; }
     }
 
     public class WorksetTable

@@ -58,15 +58,12 @@ namespace Autodesk.Revit.DB
     {
         readonly List<Document> _docs;
         internal DocumentSet(List<Document> docs) { _docs = docs.ToList(); }
-        public int Size { get { return _docs.Count; } }
         public IEnumerator GetEnumerator() { return _docs.GetEnumerator(); }
     }
 
     public class ElementSet : IEnumerable
     {
         readonly List<Element> _items = new List<Element>();
-        public void Insert(Element e) { _items.Add(e); }
-        public int Size { get { return _items.Count; } }
         public IEnumerator GetEnumerator() { return _items.GetEnumerator(); }
     }
 
@@ -78,7 +75,7 @@ namespace Autodesk.Revit.DB
         internal readonly Dictionary<int, bool> WorksetOpen = new Dictionary<int, bool>();
         internal string LocalPath;
         internal Guid? CloudProject, CloudModel;
-        internal bool Detached, Closed;
+        internal bool Detached;
         internal Transaction Tx;
         // The elements as the central model (the file or cloud model) held them when this model
         // was opened or last synced, by id: what others changed since then comes in at a sync.
@@ -358,7 +355,6 @@ namespace Autodesk.Revit.DB
         {
             if (Tx != null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Close the open transaction first");
             if (saveModified && LocalPath != null) ToFile().Write(LocalPath);
-            Closed = true;
             App.Open.Remove(this);
             StandIn.Print("Closed " + Title);
             var ui = Autodesk.Revit.UI.UIApplication.Current;
@@ -456,7 +452,6 @@ namespace Autodesk.Revit.DB
         Dictionary<long, string> _snap;
 
         public Transaction(Document doc, string name) { _doc = doc; _name = name; }
-        public string GetName() { return _name; }
         public FailureHandlingOptions GetFailureHandlingOptions() { return _options; }
         public void SetFailureHandlingOptions(FailureHandlingOptions o) { _options = o; }
         public bool HasStarted() { return _status != TransactionStatus.Uninitialized; }
@@ -526,7 +521,6 @@ namespace Autodesk.Revit.DB
         readonly Document _doc;
         internal readonly List<FailureMessageAccessor> All;
         internal FailuresAccessor(Document doc, List<FailureMessageAccessor> all) { _doc = doc; All = all; }
-        public Document GetDocument() { return _doc; }
         public IList<FailureMessageAccessor> GetFailureMessages() { return All.Where(m => !m.Deleted && !m.Resolved).ToList(); }
 
         public void DeleteWarning(FailureMessageAccessor m)
@@ -552,6 +546,5 @@ namespace Autodesk.Revit.DB.Events
         internal FailuresProcessingEventArgs(FailuresAccessor fa) { _fa = fa; }
         public FailuresAccessor GetFailuresAccessor() { return _fa; }
         public void SetProcessingResult(FailureProcessingResult r) { Result = r; }
-        public FailureProcessingResult GetProcessingResult() { return Result; }
     }
 }

@@ -214,7 +214,6 @@ namespace Autodesk.Revit.DB
     {
         readonly List<Parameter> _items;
         internal ParameterSet(IEnumerable<Parameter> items) { _items = items.ToList(); }
-        public int Size { get { return _items.Count; } }
         public IEnumerator GetEnumerator() { return _items.GetEnumerator(); }
     }
 

@@ -88,7 +88,6 @@ namespace Autodesk.Revit.DB
     {
         readonly List<Connector> _items;
         internal ConnectorSet(IEnumerable<Connector> items) { _items = items.ToList(); }
-        public int Size { get { return _items.Count; } }
         public IEnumerator GetEnumerator() { return _items.GetEnumerator(); }
     }
 

@@ -173,7 +173,7 @@ namespace Autodesk.Revit.UI
             if (!ui.OpenViews.Contains(v.D.Id)) ui.OpenViews.Add(v.D.Id);
             StandIn.Print("Active view: " + v.Name);
             var h = ViewActivated;
-            if (h != null && changed) h(this, new ViewActivatedEventArgs(v.Document, before, v));
+            if (h != null && changed) h(this, new ViewActivatedEventArgs(v.Document, v));
         }
 
         internal void Forget(Document doc)
@@ -383,9 +383,8 @@ namespace Autodesk.Revit.UI.Events
 
     public class ViewActivatedEventArgs : EventArgs
     {
-        internal ViewActivatedEventArgs(Document doc, View previous, View current) { Document = doc; PreviousActiveView = previous; CurrentActiveView = current; }
+        internal ViewActivatedEventArgs(Document doc, View current) { Document = doc; CurrentActiveView = current; }
         public Document Document { get; }
-        public View PreviousActiveView { get; }
         public View CurrentActiveView { get; }
     }
 
