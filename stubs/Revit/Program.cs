@@ -61,7 +61,7 @@ namespace RevitStandIn
                 if (started.ElapsedMilliseconds < 500) { Thread.Sleep(20); continue; }
                 _ui.RaiseIdling();
                 ExternalEvent.RunRaised(_ui);
-                if (_ui.PendingView != null) { var v = _ui.PendingView; _ui.PendingView = null; _ui.Activate(v); }
+                _ui.ApplyPendingView();
                 Thread.Sleep(20);
             }
 
@@ -130,7 +130,7 @@ namespace RevitStandIn
                 }
             }
             catch (Exception ex) { Print("Error: " + ex.Message); }
-            if (_ui.PendingView != null) { var pv = _ui.PendingView; _ui.PendingView = null; _ui.Activate(pv); }
+            _ui.ApplyPendingView();
         }
 
         static void Click(PushButton b)

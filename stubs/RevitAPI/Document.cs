@@ -197,7 +197,7 @@ namespace Autodesk.Revit.DB
 
         internal Dictionary<long, string> Snapshot()
         {
-            return Els.ToDictionary(kv => kv.Key, kv => JsonConvert.SerializeObject(kv.Value.D, ModelFile.Settings));
+            return Json(Els.Values.Select(e => e.D));
         }
 
         internal void Restore(Dictionary<long, string> snap)
@@ -333,7 +333,7 @@ namespace Autodesk.Revit.DB
                 + (options != null && !string.IsNullOrEmpty(options.Comment) ? ": " + options.Comment : ""));
         }
 
-        static Dictionary<long, string> Json(List<ElementData> els)
+        static Dictionary<long, string> Json(IEnumerable<ElementData> els)
         {
             return els.ToDictionary(d => d.Id, d => JsonConvert.SerializeObject(d, ModelFile.Settings));
         }

@@ -176,6 +176,14 @@ namespace Autodesk.Revit.UI
             if (h != null && changed) h(this, new ViewActivatedEventArgs(v.Document, v));
         }
 
+        // The view switch RequestViewChange asked for, once the command or event is over.
+        internal void ApplyPendingView()
+        {
+            var v = PendingView;
+            PendingView = null;
+            if (v != null) Activate(v);
+        }
+
         internal void Forget(Document doc)
         {
             UiDocs.RemoveAll(u => u.Document == doc);

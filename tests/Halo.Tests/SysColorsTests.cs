@@ -14,7 +14,6 @@ namespace Halo.Tests
     public class SysColorsTests
     {
         static Document Open() { return new Autodesk.Revit.ApplicationServices.Application().OpenDocumentFile(ModelPathUtils.ConvertUserVisiblePathToModelPath(RevitProcess.Model("syscolors-plant.json")), new OpenOptions()); }
-        static View ViewNamed(Document d, string n) { return new FilteredElementCollector(d).OfClass(typeof(View)).Cast<View>().Single(v => v.Name == n); }
         static T Named<T>(Document d, string n) where T : Element { return new FilteredElementCollector(d).OfClass(typeof(T)).Cast<T>().SingleOrDefault(e => e.Name == n); }
         static SysRow Row(List<SysRow> rows, string name) { return rows.Single(r => r.Name == name); }
 
@@ -126,12 +125,12 @@ namespace Halo.Tests
         public void FiltersGoOnTheTemplateOnlyWhenItControlsThem()
         {
             Document doc = Open();
-            Assert.Equal("Fab Template", SysColors.Target(doc, ViewNamed(doc, "Level 1 Fab")).Name);
-            Assert.Equal("Level 2", SysColors.Target(doc, ViewNamed(doc, "Level 2")).Name);
-            var rows = SysColors.Read(doc, ViewNamed(doc, "Level 1 Fab"), false);
+            Assert.Equal("Fab Template", SysColors.Target(doc, Named<View>(doc, "Level 1 Fab")).Name);
+            Assert.Equal("Level 2", SysColors.Target(doc, Named<View>(doc, "Level 2")).Name);
+            var rows = SysColors.Read(doc, Named<View>(doc, "Level 1 Fab"), false);
             Row(rows, "Domestic Cold").New = "#00aaff";
-            Assert.Contains("in the view template \"Fab Template\"", SysColors.Apply(doc, ViewNamed(doc, "Level 1 Fab"), rows));
-            Assert.Single(ViewNamed(doc, "Fab Template").GetFilters());
+            Assert.Contains("in the view template \"Fab Template\"", SysColors.Apply(doc, Named<View>(doc, "Level 1 Fab"), rows));
+            Assert.Single(Named<View>(doc, "Fab Template").GetFilters());
         }
 
         [Fact]
