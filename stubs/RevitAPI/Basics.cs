@@ -11,15 +11,13 @@ namespace Autodesk.Revit.Attributes
     [AttributeUsage(AttributeTargets.Class)]
     public class TransactionAttribute : Attribute
     {
-        public TransactionAttribute(TransactionMode mode) { Mode = mode; }
-        public TransactionMode Mode { get; }
+        public TransactionAttribute(TransactionMode mode) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class RegenerationAttribute : Attribute
     {
-        public RegenerationAttribute(RegenerationOption option) { Option = option; }
-        public RegenerationOption Option { get; }
+        public RegenerationAttribute(RegenerationOption option) { }
     }
 }
 
@@ -45,7 +43,6 @@ namespace Autodesk.Revit.DB
     {
         public static readonly ElementId InvalidElementId = new ElementId(-1L);
         public ElementId(long id) { Value = id; }
-        public ElementId(int id) { Value = id; }
         public ElementId(BuiltInCategory c) { Value = (int)c; }
         public ElementId(BuiltInParameter p) { Value = (int)p; }
         public long Value { get; }
@@ -119,7 +116,6 @@ namespace Autodesk.Revit.DB
     // The stand-in's own numbering: negative, as built-in ids are.
     public enum BuiltInCategory
     {
-        INVALID = -1,
         OST_PipeCurves = -2000101, OST_PipeFitting = -2000102, OST_PipeAccessory = -2000103, OST_FlexPipeCurves = -2000104,
         OST_DuctCurves = -2000111, OST_DuctFitting = -2000112, OST_DuctAccessory = -2000113, OST_FlexDuctCurves = -2000114,
         OST_FabricationPipework = -2000121, OST_FabricationDuctwork = -2000122, OST_FabricationHangers = -2000123,
@@ -133,7 +129,6 @@ namespace Autodesk.Revit.DB
 
     public enum BuiltInParameter
     {
-        INVALID = -1,
         RBS_PIPING_SYSTEM_TYPE_PARAM = -1000101, RBS_DUCT_SYSTEM_TYPE_PARAM = -1000102, FABRICATION_SERVICE_NAME = -1000103,
         VIS_GRAPHICS_FILTERS = -1000104, ALL_MODEL_INSTANCE_COMMENTS = -1000105, CURVE_ELEM_LENGTH = -1000106,
         FABRICATION_PART_MATERIAL = -1000107, VIEW_DESCRIPTION = -1000108, ELEM_TYPE_PARAM = -1000109,
@@ -181,23 +176,23 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, ProjectBrowser, Report, DraftingView, Legend, SystemBrowser, EngineeringPlan, AreaPlan, Section, Detail, CostReport, LoadsReport, PresureLossReport, ColumnSchedule, PanelSchedule, Walkthrough, Rendering, Internal }
-    public enum ViewDiscipline { Architectural = 1, Structural = 2, Mechanical = 4, Electrical = 8, Plumbing = 16, Coordination = 4095 }
-    public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
-    public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, CeilingPlan, Section, Elevation, Sheet, Schedule, Drafting, Legend }
-    public enum TemporaryViewMode { TemporaryHideIsolate, RevealHiddenElements, WorksharingDisplay }
-    public enum WorksetKind { UserWorkset, FamilyWorkset, StandardWorkset, ViewWorkset, OtherWorkset }
-    public enum LinkedFileStatus { Invalid, NotFound, Unloaded, InClosedWorkset, Loaded, LocallyUnloaded, Imported }
-    public enum LinkLoadResultType { LinkLoaded, LinkNotFound, LinkNotOpenable, LinkNotLoaded }
-    public enum ConnectorProfileType { Invalid = -1, Round = 0, Rectangular = 1, Oval = 2 }
-    public enum DetachFromCentralOption { DoNotDetach, DetachAndPreserveWorksets, DetachAndDiscardWorksets, ClearTransmittedSaveAsNewCentral }
-    public enum WorksetConfigurationOption { OpenAllWorksets, CloseAllWorksets, OpenLastViewed }
-    public enum FailureSeverity { None, Warning, Error, DocumentCorruption }
-    public enum FailureProcessingResult { Continue, ProceedWithCommit, WaitForUserInput, ProceedWithRollBack }
-    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proceed }
+    public enum ViewType { Undefined, FloorPlan, ThreeD, Schedule, DrawingSheet, ProjectBrowser, DraftingView, Legend, SystemBrowser, Internal }
+    public enum ViewDiscipline { Architectural = 1, Mechanical = 4, Coordination = 4095 }
+    public enum ViewDetailLevel { Undefined, Medium, Fine }
+    public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, Schedule, Legend }
+    public enum TemporaryViewMode { TemporaryHideIsolate }
+    public enum WorksetKind { UserWorkset, FamilyWorkset, OtherWorkset }
+    public enum LinkedFileStatus { NotFound, Unloaded, Loaded }
+    public enum LinkLoadResultType { LinkLoaded, LinkNotFound, LinkNotLoaded }
+    public enum ConnectorProfileType { Invalid = -1, Round = 0, Rectangular = 1 }
+    public enum DetachFromCentralOption { DoNotDetach, DetachAndPreserveWorksets, DetachAndDiscardWorksets }
+    public enum WorksetConfigurationOption { OpenAllWorksets, CloseAllWorksets }
+    public enum FailureSeverity { Warning, Error }
+    public enum FailureProcessingResult { Continue, ProceedWithCommit, ProceedWithRollBack }
+    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Error }
     public enum ExportRange { CurrentView, VisibleRegionOfCurrentView, SetOfViews }
-    public enum ZoomFitType { FitToPage, Zoom }
-    public enum FitDirectionType { Horizontal, Vertical }
-    public enum ImageFileType { BMP, JPEGLossless, JPEGMedium, JPEGSmallest, PNG, TARGA, TIFF }
-    public enum ImageResolution { DPI_72, DPI_150, DPI_300, DPI_600 }
+    public enum ZoomFitType { FitToPage }
+    public enum FitDirectionType { Horizontal }
+    public enum ImageFileType { PNG }
+    public enum ImageResolution { DPI_150 }
 }

@@ -97,8 +97,7 @@ namespace Autodesk.Revit.DB
 
     public class Workset
     {
-        internal Workset(WorksetData d, bool open) { Id = new WorksetId(d.Id); Name = d.Name; IsOpen = open; WorksetKind k; Kind = Enum.TryParse(d.Kind, out k) ? k : WorksetKind.UserWorkset; }
-        public WorksetId Id { get; }
+        internal Workset(WorksetData d, bool open) { Name = d.Name; IsOpen = open; WorksetKind k; Kind = Enum.TryParse(d.Kind, out k) ? k : WorksetKind.UserWorkset; }
         public string Name { get; }
         public WorksetKind Kind { get; }
         public bool IsOpen { get; }

@@ -73,7 +73,6 @@ namespace Autodesk.Revit.DB
     {
         readonly List<FilterRule> _rules;
         public ElementParameterFilter(FilterRule rule) { _rules = new List<FilterRule> { rule }; }
-        public ElementParameterFilter(IList<FilterRule> rules) { _rules = rules.ToList(); }
         public IList<FilterRule> GetRules() { return _rules.ToList(); }
         internal override bool Passes(Element e) { return _rules.All(r => r.Test(e)); }
     }

@@ -61,11 +61,7 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() { return _docs.GetEnumerator(); }
     }
 
-    public class ElementSet : IEnumerable
-    {
-        readonly List<Element> _items = new List<Element>();
-        public IEnumerator GetEnumerator() { return _items.GetEnumerator(); }
-    }
+    public class ElementSet { }
 
     public class Document
     {
@@ -155,7 +151,7 @@ namespace Autodesk.Revit.DB
 
         public IList<FailureMessage> GetWarnings()
         {
-            return F.Warnings.Select(w => new FailureMessage(w.Text, FailureSeverity.Warning)).ToList();
+            return F.Warnings.Select(w => new FailureMessage(w.Text)).ToList();
         }
 
         public WorksetTable GetWorksetTable() { return new WorksetTable(this); }
@@ -230,7 +226,7 @@ namespace Autodesk.Revit.DB
         internal bool ProcessFailures(IFailuresPreprocessor pre)
         {
             if (_posted.Count == 0) return true;
-            var fa = new FailuresAccessor(this, _posted.ToList());
+            var fa = new FailuresAccessor(_posted.ToList());
             _posted.Clear();
             var result = FailureProcessingResult.Continue;
             if (pre != null) result = pre.PreprocessFailures(fa);
@@ -401,7 +397,7 @@ namespace Autodesk.Revit.DB
         internal Categories(Document d) { _doc = d; }
         public IEnumerator GetEnumerator()
         {
-            var names = new HashSet<string>(Enum.GetNames(typeof(BuiltInCategory)).Where(n => n != "INVALID"));
+            var names = new HashSet<string>(Enum.GetNames(typeof(BuiltInCategory)));
             foreach (var e in _doc.Els.Values) if (e.D.Category != null) names.Add(e.D.Category);
             return names.Select(n => Category.Of(_doc, n)).GetEnumerator();
         }
@@ -438,9 +434,8 @@ namespace Autodesk.Revit.DB
     public class FailureHandlingOptions
     {
         internal IFailuresPreprocessor Preprocessor;
-        internal bool ClearAfterRollback;
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor p) { Preprocessor = p; return this; }
-        public FailureHandlingOptions SetClearAfterRollback(bool clear) { ClearAfterRollback = clear; return this; }
+        public FailureHandlingOptions SetClearAfterRollback(bool clear) { return this; }
     }
 
     public class Transaction : IDisposable
@@ -496,10 +491,8 @@ namespace Autodesk.Revit.DB
     public class FailureMessage
     {
         readonly string _text;
-        readonly FailureSeverity _severity;
-        internal FailureMessage(string text, FailureSeverity severity) { _text = text; _severity = severity; }
+        internal FailureMessage(string text) { _text = text; }
         public string GetDescriptionText() { return _text; }
-        public FailureSeverity GetSeverity() { return _severity; }
     }
 
     public class FailureMessageAccessor
@@ -518,9 +511,8 @@ namespace Autodesk.Revit.DB
 
     public class FailuresAccessor
     {
-        readonly Document _doc;
         internal readonly List<FailureMessageAccessor> All;
-        internal FailuresAccessor(Document doc, List<FailureMessageAccessor> all) { _doc = doc; All = all; }
+        internal FailuresAccessor(List<FailureMessageAccessor> all) { All = all; }
         public IList<FailureMessageAccessor> GetFailureMessages() { return All.Where(m => !m.Deleted && !m.Resolved).ToList(); }
 
         public void DeleteWarning(FailureMessageAccessor m)

@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 
 namespace Autodesk.Revit.DB
 {
-    public class ModelFile
+    internal class ModelFile
     {
         [JsonProperty("title")] public string Title;
         [JsonProperty("version")] public string Version;
@@ -34,27 +34,27 @@ namespace Autodesk.Revit.DB
         internal static T Clone<T>(T o) { return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(o, Settings), Settings); }
     }
 
-    public class WorksetData
+    internal class WorksetData
     {
         [JsonProperty("id")] public int Id;
         [JsonProperty("name")] public string Name;
         [JsonProperty("kind")] public string Kind = "UserWorkset";
     }
 
-    public class WarningData
+    internal class WarningData
     {
         [JsonProperty("text")] public string Text;
         [JsonProperty("ids")] public List<long> Ids;
     }
 
-    public class FabConfigData
+    internal class FabConfigData
     {
         [JsonProperty("materials")] public Dictionary<string, string> Materials = new Dictionary<string, string>();
         [JsonProperty("connectors")] public Dictionary<string, string> Connectors = new Dictionary<string, string>();
         [JsonProperty("services")] public List<string> Services = new List<string>();
     }
 
-    public class ParamData
+    internal class ParamData
     {
         [JsonProperty("name")] public string Name;
         [JsonProperty("storage")] public string Storage = "String";
@@ -64,14 +64,14 @@ namespace Autodesk.Revit.DB
         [JsonProperty("builtin")] public string BuiltIn;
     }
 
-    public class FailureData
+    internal class FailureData
     {
         [JsonProperty("severity")] public string Severity = "Warning";
         [JsonProperty("text")] public string Text;
         [JsonProperty("resolvable")] public bool Resolvable;
     }
 
-    public class ElementData
+    internal class ElementData
     {
         [JsonProperty("id")] public long Id;
         [JsonProperty("uid")] public string Uid;
@@ -105,7 +105,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("view_family")] public string ViewFamily;
     }
 
-    public class FabData
+    internal class FabData
     {
         [JsonProperty("spool")] public string Spool;
         [JsonProperty("item")] public string Item;
@@ -130,7 +130,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("rods")] public List<double> Rods;
     }
 
-    public class ConnectorData
+    internal class ConnectorData
     {
         [JsonProperty("o")] public double[] Origin;
         [JsonProperty("z")] public double[] Direction;
@@ -141,7 +141,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("system")] public string System;
     }
 
-    public class GeometryData
+    internal class GeometryData
     {
         // Boxes are solids given by their corners; triangles are a mesh; "instance" nests
         // another geometry as a GeometryInstance.
@@ -150,7 +150,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("instance")] public GeometryData Instance;
     }
 
-    public class ViewData
+    internal class ViewData
     {
         [JsonProperty("type")] public string Type = "FloorPlan";
         [JsonProperty("discipline")] public string Discipline = "Coordination";
@@ -168,7 +168,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("section_box")] public double[][] SectionBox;
     }
 
-    public class ViewFilterData
+    internal class ViewFilterData
     {
         [JsonProperty("id")] public long Id;
         [JsonProperty("enabled")] public bool Enabled = true;
@@ -176,7 +176,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("overrides")] public OverrideData Overrides;
     }
 
-    public class OverrideData
+    internal class OverrideData
     {
         [JsonProperty("line")] public string Line;
         [JsonProperty("surface")] public string Surface;
@@ -188,7 +188,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("transparency")] public int Transparency;
     }
 
-    public class LinkData
+    internal class LinkData
     {
         [JsonProperty("path")] public string Path;
         [JsonProperty("project")] public string Project;
@@ -197,7 +197,7 @@ namespace Autodesk.Revit.DB
         [JsonProperty("nested")] public bool Nested;
     }
 
-    public class FilterData
+    internal class FilterData
     {
         [JsonProperty("categories")] public List<string> Categories = new List<string>();
         [JsonProperty("rules")] public RuleData Rules;
@@ -206,7 +206,7 @@ namespace Autodesk.Revit.DB
     // A filter's element filter: "and"/"or" hold children; a rule names a parameter (built-in
     // name or parameter element id), an evaluator (equals, contains, begins_with, greater, less),
     // a value of the storage type, and whether it is inverted.
-    public class RuleData
+    internal class RuleData
     {
         [JsonProperty("and")] public List<RuleData> And;
         [JsonProperty("or")] public List<RuleData> Or;

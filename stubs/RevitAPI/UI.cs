@@ -37,7 +37,7 @@ namespace Autodesk.Revit.UI
         string GetName();
     }
 
-    public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
+    public enum ExternalEventRequest { Accepted, Pending }
 
     public class ExternalEvent
     {
@@ -151,7 +151,7 @@ namespace Autodesk.Revit.UI
         }
 
         internal void RaiseIdling() { var h = Idling; if (h != null) h(this, new IdlingEventArgs()); }
-        internal void RaiseSelectionChanged(Document doc) { var h = SelectionChanged; if (h != null) h(this, new SelectionChangedEventArgs(doc)); }
+        internal void RaiseSelectionChanged() { var h = SelectionChanged; if (h != null) h(this, new SelectionChangedEventArgs()); }
 
         internal UIDocument Open(string file)
         {
@@ -240,7 +240,6 @@ namespace Autodesk.Revit.UI
         public string Name { get; }
 
         public RibbonItem AddItem(RibbonItemData data) { var i = data.Make(); Items.Add(i); return i; }
-        public IList<RibbonItem> AddStackedItems(RibbonItemData a, RibbonItemData b) { return new[] { AddItem(a), AddItem(b) }; }
         public IList<RibbonItem> AddStackedItems(RibbonItemData a, RibbonItemData b, RibbonItemData c) { return new[] { AddItem(a), AddItem(b), AddItem(c) }; }
         public void AddSeparator() { Items.Add(null); }
     }
@@ -340,12 +339,12 @@ namespace Autodesk.Revit.UI
 
     // ---- task dialogs
 
-    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
+    public enum TaskDialogResult { Ok = 1, Yes = 6, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002 }
 
     [Flags]
-    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
+    public enum TaskDialogCommonButtons { None = 0, Yes = 2, No = 4, Close = 32 }
 
-    public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
+    public enum TaskDialogCommandLinkId { CommandLink1 = 1001 }
 
     public class TaskDialog
     {
@@ -380,7 +379,7 @@ namespace Autodesk.Revit.UI.Selection
             StandIn.Print("Selected " + _ids.Count + " element" + (_ids.Count == 1 ? "" : "s") + (_ids.Count > 0 ? ": " + string.Join(", ", _ids.OrderBy(i => i.Value)) : ""));
             if (_ids.Count > 0)
                 foreach (var t in Autodesk.Windows.ComponentManager.Ribbon.Tabs) if (t.Id == "Modify") t.IsActive = true;
-            if (before.Count != _ids.Count || before.Except(_ids).Any()) _app.RaiseSelectionChanged(_doc);
+            if (before.Count != _ids.Count || before.Except(_ids).Any()) _app.RaiseSelectionChanged();
         }
     }
 }
@@ -396,11 +395,7 @@ namespace Autodesk.Revit.UI.Events
         public View CurrentActiveView { get; }
     }
 
-    public class SelectionChangedEventArgs : EventArgs
-    {
-        internal SelectionChangedEventArgs(Document doc) { Document = doc; }
-        public Document Document { get; }
-    }
+    public class SelectionChangedEventArgs : EventArgs { }
 
     public class DialogBoxShowingEventArgs : EventArgs
     {
