@@ -156,6 +156,16 @@ namespace Autodesk.Revit.DB
 
         public WorksetTable GetWorksetTable() { return new WorksetTable(this); }
 
+        // What a purge could remove: the element types that no element has as its type or names
+        // in an element-id parameter, in the given categories (none given: every category).
+        public ISet<ElementId> GetUnusedElements(ISet<ElementId> categories)
+        {
+            var used = new HashSet<long>(Els.Values.Select(e => e.D.TypeId));
+            used.UnionWith(Els.Values.SelectMany(e => e.D.Params).Where(p => p.Storage == "ElementId" && p.Value != null).Select(p => Convert.ToInt64(p.Value, System.Globalization.CultureInfo.InvariantCulture)));
+            return new HashSet<ElementId>(Els.Values.Where(e => e is ElementType && !used.Contains(e.D.Id)
+                && (categories.Count == 0 || e.Category != null && categories.Contains(e.Category.Id))).Select(e => e.Id));
+        }
+
         // ---- the model's elements
 
         internal Element Add(ElementData d)

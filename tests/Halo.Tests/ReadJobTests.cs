@@ -57,6 +57,7 @@ namespace Halo.Tests
             var heavy = row["heavy"];
             Assert.Equal(3, (int)heavy["categories"].First(c => (string)c["name"] == "MEP Fabrication Pipework")["n"]);
             Assert.Equal(1, (int)heavy["directshapes"]);
+            Assert.Equal(3, (int)heavy["purgeable"]);   // the link type with no instance and the two group types
             Assert.Equal(2, heavy["imports"].Count());
 
             Assert.False((bool)health[1]["ok"]);
