@@ -183,7 +183,7 @@ namespace SelreRel
                 return Rows(Ids(doc, a).Select(doc.GetElement), a, 500);
 
             FilteredElementCollector col;
-            string scope = J.S(a, "in_view", null);
+            string scope = a != null && a.TryGetValue("in_view", out object iv) && iv is bool ? ((bool)iv ? "true" : null) : J.S(a, "in_view", null);
             if (!string.IsNullOrEmpty(scope))
             {
                 var v = scope == "active" || scope == "true" ? doc.ActiveView : FindView(doc, new Dictionary<string, object> { { "view", scope } }, null);

@@ -155,7 +155,7 @@ namespace Halo.Tests
                 int from = l.R.Output.Length;
                 Assert.Equal("Coordination 3D", (string)l.Ok("open_view", new { view = "coordination" })["opening"]);
                 l.R.WaitFor("Active view: Coordination 3D", 10, from);
-                Func<int> shown = () => (int)l.Ok("get_elements", new { in_view = "active" })["total"];
+                Func<int> shown = () => (int)l.Ok("get_elements", new { in_view = true })["total"];
                 int all = shown();
                 l.Ok("isolate", new { ids = new[] { 201 } });
                 Assert.Equal(1, shown());
