@@ -9,6 +9,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI.Events;
 
 [assembly: InternalsVisibleTo("Revit")]
+[assembly: InternalsVisibleTo("Halo.Tests")]
 
 namespace Autodesk.Revit.UI
 {

@@ -2,15 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using View = Autodesk.Revit.DB.View;
 using SelreRel;
 using Xunit;
 
 namespace Halo.Tests
 {
-    /// U7 System Colors (its window driven through its own controls, under Xvfb) and U9 Show Claude.
+    /// U7 System Colors (the command on an open model, its modal window driven through its own controls, under Xvfb) and U9 Show Claude.
     public class SysColorsTests
     {
         static Document Open() { return new Autodesk.Revit.ApplicationServices.Application().OpenDocumentFile(ModelPathUtils.ConvertUserVisiblePathToModelPath(RevitProcess.Model("syscolors-plant.json")), new OpenOptions()); }
@@ -24,18 +26,32 @@ namespace Halo.Tests
             return d;
         }
 
-        // The window the command opens (SysColorsForm is internal), shown and left to the test's hands.
-        static Form Window(Document doc)
-        {
-            Type t = typeof(SysColors).Assembly.GetType("SelreRel.SysColorsForm", true);
-            var f = (Form)Activator.CreateInstance(t, doc, doc.ActiveView);
-            f.Show();
-            Application.DoEvents();
-            return f;
-        }
         static List<SysRow> Rows(Form f) { return (List<SysRow>)f.GetType().GetProperty("Rows").GetValue(f); }
         static IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))); }
         static void Press(Form f, string text) { All(f).OfType<Button>().Single(b => b.Text == text).PerformClick(); Application.DoEvents(); }
+
+        // Clicks System Colors on the active model, as the stand-in Revit does, and works the modal
+        // window it opens from a timer ticking in the window's own loop. Returns what Revit printed.
+        static string Click(UIApplication ui, Result expected, Action<Form> work)
+        {
+            Exception failed = null;
+            var t = new Timer { Interval = 50 };
+            t.Tick += (s, e) =>
+            {
+                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible);
+                if (f == null) return;
+                t.Stop();
+                try { work(f); } catch (Exception ex) { failed = ex; f.Close(); }
+            };
+            TextWriter was = Console.Out, printed = new StringWriter();
+            string message = ""; Result r;
+            Console.SetOut(printed);
+            try { t.Start(); r = new SystemColors().Execute(new ExternalCommandData(ui), ref message, new ElementSet()); }
+            finally { t.Dispose(); Console.SetOut(was); }
+            if (failed != null) ExceptionDispatchInfo.Capture(failed).Throw();
+            Assert.Equal(expected, r);
+            return printed.ToString();
+        }
 
         [Fact]
         public void SystemColorsWindowColoursTypesAndServicesAndKeepsTheStandard()
@@ -44,23 +60,21 @@ namespace Halo.Tests
             Environment.SetEnvironmentVariable("OneDrive", od);
             try
             {
-                Document doc = Open();
-                Form f = Window(doc);
-                Assert.Equal(new[] { "Piping Chilled Water 2", "Duct Supply Air 1", "Fabrication Domestic Cold 2", "Fabrication Exhaust 1" },
-                    Rows(f).Select(r => r.Kind + " " + r.Name + " " + r.Parts));
-                All(f).OfType<CheckBox>().Single().Checked = true;
-                Assert.Equal(new[] { "Chilled Water", "Domestic Hot Water", "Return Air", "Supply Air", "Domestic Cold", "Exhaust", "Supply" }, Rows(f).Select(r => r.Name));
-                Row(Rows(f), "Chilled Water").New = "#ff0000";
-                Row(Rows(f), "Exhaust").New = "#0000a0";
-                Press(f, "Save as standard");
-                Assert.Contains("{\"kind\": \"Fabrication\", \"name\": \"Exhaust\", \"color\": \"#0000a0\"}", File.ReadAllText(Path.Combine(od, "Halo Software", "System Colors.json")));
-                List<SysRow> rows = Rows(f);
-                Press(f, "Apply");
-                Assert.True((bool)f.GetType().GetField("ApplyNow").GetValue(f));
-                Assert.Equal(DialogResult.OK, f.DialogResult);
-
-                string report = SysColors.Apply(doc, doc.ActiveView, rows);
-                Assert.StartsWith("1 system type now use their colour", report);
+                var ui = new UIApplication(new Autodesk.Revit.ApplicationServices.Application());
+                Document doc = ui.Open(RevitProcess.Model("syscolors-plant.json")).Document;
+                string report = Click(ui, Result.Succeeded, f =>
+                {
+                    Assert.Equal(new[] { "Piping Chilled Water 2", "Duct Supply Air 1", "Fabrication Domestic Cold 2", "Fabrication Exhaust 1" },
+                        Rows(f).Select(r => r.Kind + " " + r.Name + " " + r.Parts));
+                    All(f).OfType<CheckBox>().Single().Checked = true;
+                    Assert.Equal(new[] { "Chilled Water", "Domestic Hot Water", "Return Air", "Supply Air", "Domestic Cold", "Exhaust", "Supply" }, Rows(f).Select(r => r.Name));
+                    Row(Rows(f), "Chilled Water").New = "#ff0000";
+                    Row(Rows(f), "Exhaust").New = "#0000a0";
+                    Press(f, "Save as standard");
+                    Assert.Contains("{\"kind\": \"Fabrication\", \"name\": \"Exhaust\", \"color\": \"#0000a0\"}", File.ReadAllText(Path.Combine(od, "Halo Software", "System Colors.json")));
+                    Press(f, "Apply");
+                });
+                Assert.Contains("System Colors] 1 system type now use their colour", report);
                 Assert.Contains("1 fabrication service coloured by filter in this view.", report);
                 Material m = Named<Material>(doc, "Halo - Chilled Water");
                 Assert.Equal("#ff0000", SysColors.Hex(m.Color));
@@ -75,12 +89,15 @@ namespace Halo.Tests
                 Assert.Equal("#0000a0", Row(SysColors.Read(doc, doc.ActiveView, false), "Exhaust").Current);
 
                 // Another model takes the standard's colours
-                Form other = Window(Open());
-                Press(other, "Use standard colours");
-                Assert.Equal("#ff0000", Row(Rows(other), "Chilled Water").New);
-                Assert.Equal("#0000a0", Row(Rows(other), "Exhaust").New);
-                Assert.Null(Row(Rows(other), "Supply Air").New);
-                Press(other, "Close");
+                ui.Open(RevitProcess.Model("syscolors-plant.json"));
+                Click(ui, Result.Cancelled, f =>
+                {
+                    Press(f, "Use standard colours");
+                    Assert.Equal("#ff0000", Row(Rows(f), "Chilled Water").New);
+                    Assert.Equal("#0000a0", Row(Rows(f), "Exhaust").New);
+                    Assert.Null(Row(Rows(f), "Supply Air").New);
+                    Press(f, "Close");
+                });
             }
             finally { Environment.SetEnvironmentVariable("OneDrive", was); Directory.Delete(od, true); }
         }
