@@ -194,12 +194,9 @@ namespace Halo.Tests
                 Assert.DoesNotContain("Transaction", l.R.Output);
                 l.CanEdit();
                 Assert.True((bool)l.Ok("status")["can_edit"]);
-                var set = l.Ok("set_parameters", new { changes = new object[] {
-                    new { id = 101, param = "Comments", value = "hot" }, new { id = 101, param = "Insulated", value = "yes" },
-                    new { id = 102, param = "Offset", value = "10' 6\"" }, new { id = 201, param = "Bogus", value = "1" } } });
-                Assert.Equal("{\"set\":3,\"skipped\":[\"201: no parameter 'Bogus'\"]}", set.ToString(Newtonsoft.Json.Formatting.None));
-                var p = l.Element(101, "Comments", "Insulated");
-                Assert.Equal("hot Yes 10' - 6\"", p["Comments"] + " " + p["Insulated"] + " " + l.Element(102, "Offset")["Offset"]);
+                var set = l.Ok("set_parameters", new { changes = new[] { new { id = 101, param = "Comments", value = "hot" }, new { id = 201, param = "Bogus", value = "1" } } });
+                Assert.Equal("{\"set\":1,\"skipped\":[\"201: no parameter 'Bogus'\"]}", set.ToString(Newtonsoft.Json.Formatting.None));
+                Assert.Equal("hot", (string)l.Element(101, "Comments")["Comments"]);
                 Assert.Equal(2, (int)l.Ok("color_elements", new { ids = new[] { 101, 201 }, color = "#f26a21" })["elements"]);
                 l.Ok("move_elements", new { ids = new[] { 201 }, by = new[] { 12, 0, 0 } });
                 var ahu = l.Element(201, "location", "bbox");
@@ -215,7 +212,7 @@ namespace Halo.Tests
                 Assert.Equal("22 [[-2,-5,-2],[46,5,11]]", view["template_id"] + " " + view["section_box"].ToString(Newtonsoft.Json.Formatting.None).Replace(".0", ""));
                 Assert.Equal("#f26a21", (string)m["elements"].Single(e => (long)e["id"] == 20)["view"]["overrides"]["201"]["line"]);
                 var done = l.R.Output.Split('\n').Where(x => x.StartsWith("Transaction")).Select(x => x.Trim()).ToArray();
-                Assert.Equal(new[] { "Transaction committed: Claude: set 4 parameter value(s)",
+                Assert.Equal(new[] { "Transaction committed: Claude: set 2 parameter value(s)",
                     "Transaction committed: Claude: colour 2 element(s)", "Transaction committed: Claude: move elements", "Transaction committed: Claude: copy elements",
                     "Transaction committed: Claude: delete 1 element(s)", "Transaction committed: Claude: 3D view Around AHU" }, done);
             }

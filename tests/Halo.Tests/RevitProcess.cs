@@ -122,15 +122,19 @@ namespace Halo.Tests
             string dir = Path.Combine(Path.GetTempPath(), "halo-job-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(dir);
             string path = Path.Combine(dir, "job.txt");
-            File.WriteAllText(path, ticket);
-            var all = new Dictionary<string, string>(env ?? new Dictionary<string, string>()) { { "HALO_JOB", path } };
-            using (var r = new RevitProcess(null, all, seed, new string[0]))
+            try
             {
-                if (during != null) during(r);
-                r.WaitForExit();
-                Assert.Contains("Revit closed", r.Output);
+                File.WriteAllText(path, ticket);
+                var all = new Dictionary<string, string>(env ?? new Dictionary<string, string>()) { { "HALO_JOB", path } };
+                using (var r = new RevitProcess(null, all, seed, new string[0]))
+                {
+                    if (during != null) during(r);
+                    r.WaitForExit();
+                    Assert.Contains("Revit closed", r.Output);
+                }
+                return File.ReadAllText(Path.Combine(dir, "job.progress.txt"));
             }
-            return File.ReadAllText(Path.Combine(dir, "job.progress.txt"));
+            finally { Directory.Delete(dir, true); }
         }
 
         /// <summary>A seed for Job: puts a model file in the cloud folder as the cloud model

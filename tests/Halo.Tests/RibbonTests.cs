@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Halo.Tests
 {
-    /// <summary>The K & O tab (shared/JOBS.md U1–U6, U8, U10, U11): the stand-in Revit started
+    /// <summary>The K & O tab (U1–U6, U8, U10, U11): the stand-in Revit started
     /// without a ticket on spools-level1.json, clicking the buttons the add-in built.</summary>
     public class RibbonTests
     {

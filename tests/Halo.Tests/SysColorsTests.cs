@@ -125,17 +125,20 @@ namespace Halo.Tests
         public void SavingTheStandardMergesWithWhatItHolds()
         {
             string od = OneDrive(), path = Path.Combine(od, "Halo Software", "System Colors.json");
-            File.WriteAllText(path, "[{\"kind\": \"Piping\", \"name\": \"Steam\", \"color\": \"#AABBCC\"}, {\"kind\": \"Duct\", \"name\": \"Supply Air\", \"color\": \"#111111\"}]");
-            int n = SysColors.SaveStandard(path, new[]
+            try
             {
-                new SysRow { Kind = "duct", Name = "supply air ", Current = "#00ff00" },
-                new SysRow { Kind = "Fabrication", Name = "Exhaust", New = "#0000A0" },
-                new SysRow { Kind = "Piping", Name = "Chilled Water" },
-            });
-            Assert.Equal(2, n);
-            var std = SysColors.LoadStandard(path);
-            Assert.Equal(new[] { "duct|supply air=#00ff00", "fabrication|exhaust=#0000a0", "piping|steam=#aabbcc" }, std.Select(kv => kv.Key + "=" + kv.Value).OrderBy(x => x));
-            Directory.Delete(od, true);
+                File.WriteAllText(path, "[{\"kind\": \"Piping\", \"name\": \"Steam\", \"color\": \"#AABBCC\"}, {\"kind\": \"Duct\", \"name\": \"Supply Air\", \"color\": \"#111111\"}]");
+                int n = SysColors.SaveStandard(path, new[]
+                {
+                    new SysRow { Kind = "duct", Name = "supply air ", Current = "#00ff00" },
+                    new SysRow { Kind = "Fabrication", Name = "Exhaust", New = "#0000A0" },
+                    new SysRow { Kind = "Piping", Name = "Chilled Water" },
+                });
+                Assert.Equal(2, n);
+                var std = SysColors.LoadStandard(path);
+                Assert.Equal(new[] { "duct|supply air=#00ff00", "fabrication|exhaust=#0000a0", "piping|steam=#aabbcc" }, std.Select(kv => kv.Key + "=" + kv.Value).OrderBy(x => x));
+            }
+            finally { Directory.Delete(od, true); }
         }
 
         [Fact]
