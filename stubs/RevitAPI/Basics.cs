@@ -176,12 +176,12 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum ViewType { Undefined, FloorPlan, ThreeD, Schedule, DrawingSheet, ProjectBrowser, DraftingView, Legend, SystemBrowser, Internal }
-    public enum ViewDiscipline { Architectural = 1, Mechanical = 4, Coordination = 4095 }
-    public enum ViewDetailLevel { Undefined, Medium, Fine }
-    public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, Schedule, Legend }
+    public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, ProjectBrowser, Report, DraftingView, Legend, SystemBrowser, EngineeringPlan, AreaPlan, Section, Detail, CostReport, LoadsReport, PresureLossReport, ColumnSchedule, PanelSchedule, Walkthrough, Rendering, Internal }
+    public enum ViewDiscipline { Architectural = 1, Structural = 2, Mechanical = 4, Electrical = 8, Plumbing = 16, Coordination = 4095 }
+    public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
+    public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, CeilingPlan, Section, Elevation, Sheet, Schedule, Drafting, Legend }
     public enum TemporaryViewMode { TemporaryHideIsolate }
-    public enum WorksetKind { UserWorkset, FamilyWorkset, OtherWorkset }
+    public enum WorksetKind { UserWorkset, FamilyWorkset, StandardWorkset, ViewWorkset, OtherWorkset }
     public enum LinkedFileStatus { NotFound, Unloaded, Loaded }
     public enum LinkLoadResultType { LinkLoaded, LinkNotFound, LinkNotLoaded }
     public enum ConnectorProfileType { Invalid = -1, Round = 0, Rectangular = 1 }

@@ -52,7 +52,7 @@ namespace Halo.Tests
             Assert.Equal("Elements have duplicate 'Mark' values.", (string)row["top_warnings"][0]["text"]);
             Assert.Equal(2, (int)row["top_warnings"][0]["n"]);
             var counts = new[] { "views", "unplaced_views", "sheets", "links", "links_loaded", "links_missing", "cad_imported", "cad_linked", "families", "inplace_families", "model_groups", "detail_groups", "worksets" };
-            Assert.Equal(new[] { 3, 1, 1, 2, 1, 1, 1, 1, 2, 1, 1, 1, 2 }, counts.Select(k => (int)row[k]));
+            Assert.Equal(new[] { 4, 2, 1, 2, 1, 1, 1, 1, 2, 1, 1, 1, 2 }, counts.Select(k => (int)row[k]));
             Assert.Equal(new[] { "loaded ACC", @"missing C:\Projects\Old Survey.rvt" }, row["link_list"].Select(l => l["state"] + " " + l["where"]));
             var heavy = row["heavy"];
             Assert.Equal(3, (int)heavy["categories"].First(c => (string)c["name"] == "MEP Fabrication Pipework")["n"]);
