@@ -28,10 +28,9 @@ namespace SelreRel
         /// </summary>
         public string Json = "null";          // the result, as JSON text
         /// <summary>
-        /// Appended between quotes without escaping, so a path holding quotes or backslashes would
-        /// break the JSON.
+        /// Written into the envelope as a JSON string, escaped like any other text.
         /// </summary>
-        public string Image;                  // path to a PNG, when the operation looked
+        public string Image;                  // the PNG as base64, when the operation looked
         public List<string> Warnings = new List<string>();
     }
 
@@ -232,7 +231,7 @@ namespace SelreRel
                     {
                         var r = Ops.Run(app, q.Op, q.Args);
                         var sb = new StringBuilder("{\"ok\":true,\"result\":").Append(r.Json);
-                        if (r.Image != null) sb.Append(",\"image\":\"").Append(r.Image).Append('"');
+                        if (r.Image != null) sb.Append(",\"image\":").Append(Look.Js(r.Image));
                         if (r.Warnings.Count > 0) sb.Append(",\"warnings\":").Append(J.Write(r.Warnings));
                         sb.Append(",\"ms\":").Append((int)(DateTime.Now - t).TotalMilliseconds).Append('}');
                         q.Response = sb.ToString();

@@ -344,7 +344,7 @@ namespace SelreRel
             {
                 var views = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>()
                     .Where(v => string.IsNullOrEmpty(match) || v.Name.ToLowerInvariant().Contains(match.ToLowerInvariant()))
-                    .Take(Math.Max(limit, 3000)).ToList();
+                    .Take(Math.Min(limit, 3000)).ToList();
                 // one level of detail for a whole project gets heavy quickly — the full record only for small lists
                 bool full = views.Count <= 60;
                 var rows = views.Select(v => Try(() => ViewJson(doc, v, full), "null"));

@@ -375,7 +375,8 @@ namespace SelreRel
                 // an earlier spool.
                 if (name == "") { Unpaint(view, p); continue; }
                 var c = ColorFor(name);
-                var g = new OverrideGraphicSettings();
+                // The part's other overrides (halftone, line weight, transparency) are kept.
+                var g = view.GetElementOverrides(p.Id);
                 g.SetProjectionLineColor(c);
                 g.SetSurfaceForegroundPatternColor(c);
                 // When the model has no solid fill pattern, only the colours are set and the
@@ -405,7 +406,13 @@ namespace SelreRel
         public static void Unpaint(View view, FabricationPart p)
         {
             if (IsOurs(view, p))
-                try { view.SetElementOverrides(p.Id, new OverrideGraphicSettings()); }
+                try
+                {
+                    var g = view.GetElementOverrides(p.Id);
+                    g.SetProjectionLineColor(Color.InvalidColorValue); g.SetSurfaceForegroundPatternColor(Color.InvalidColorValue);
+                    g.SetSurfaceForegroundPatternId(ElementId.InvalidElementId);
+                    view.SetElementOverrides(p.Id, g);
+                }
                 catch { }
         }
 

@@ -163,9 +163,9 @@ namespace SelreRel
                 tx.Start();
                 foreach (SysRow r in todo)
                 {
-                    Color c = ToColor(r.New);
                     try
                     {
+                        Color c = ToColor(r.New);
                         if (r.Kind == "Fabrication")
                         {
                             if (tg == null) { skipped.Add(r.Name + ": open a view first"); continue; }

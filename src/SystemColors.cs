@@ -22,6 +22,8 @@ namespace SelreRel
         private readonly Label _note = new Label();
         public bool ApplyNow;
         private readonly string _std = SysColors.StandardPath();
+        private readonly string _stdNote;
+        private const string NoneDrawn = "No piping, duct or fabrication systems are drawn in this model yet. Tick the box above to see every type.";
         public List<SysRow> Rows { get { return _rows; } }
         private List<SysRow> _rows;
 
@@ -78,7 +80,7 @@ namespace SelreRel
 
             _note.Dock = DockStyle.Bottom; _note.Height = 24; _note.Padding = new Padding(10, 4, 10, 0);
             _note.ForeColor = System.Drawing.SystemColors.GrayText;
-            _note.Text = _std != null
+            _note.Text = _stdNote = _std != null
                 ? "Company standard: OneDrive › Fieldstone Tools › System Colors.json" + (File.Exists(_std) ? "" : " (not saved yet)")
                 : "OneDrive › Fieldstone Tools isn't on this PC, so the standard can't be saved or loaded here.";
 
@@ -99,9 +101,10 @@ namespace SelreRel
             _grid.Rows.Clear();
             foreach (SysRow r in _rows) _grid.Rows.Add(r.KindLabel, r.Name, r.Parts, "", "");
             for (int i = 0; i < _rows.Count; i++) ShowRow(i);
-            // This overwrites the standard-path note while the list is empty; it is not restored
-            // when a later reload finds rows.
-            if (_rows.Count == 0) _note.Text = "No piping, duct or fabrication systems are drawn in this model yet. Tick the box above to see every type.";
+            // This overwrites the standard-path note while the list is empty; it is restored when
+            // a later reload finds rows.
+            if (_rows.Count == 0) _note.Text = NoneDrawn;
+            else if (_note.Text == NoneDrawn) _note.Text = _stdNote;
         }
 
         private void ShowRow(int i)

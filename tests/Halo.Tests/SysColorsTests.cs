@@ -110,14 +110,18 @@ namespace Halo.Tests
         }
 
         [Fact]
-        public void ApplySkipsRowsWhoseNewColourIsTheCurrentOne()
+        public void ApplySkipsRowsWhoseNewColourIsTheCurrentOneOrUnreadable()
         {
             Document doc = Open();
             List<SysRow> rows = SysColors.Read(doc, doc.ActiveView, false);
             Row(rows, "Supply Air").New = "#00FF00";
             Assert.Equal("Nothing changed.", SysColors.Apply(doc, doc.ActiveView, rows));
             Row(rows, "Chilled Water").New = "#123456";
-            Assert.StartsWith("1 system type now", SysColors.Apply(doc, doc.ActiveView, rows));
+            Row(rows, "Exhaust").New = "#12";
+            string report = SysColors.Apply(doc, doc.ActiveView, rows);
+            Assert.StartsWith("1 system type now", report);
+            Assert.Contains("Not changed:\nExhaust: ", report);
+            Assert.Equal("#12", Row(rows, "Exhaust").New);
             Assert.Null(Named<Material>(doc, "Halo - Supply Air"));
         }
 
