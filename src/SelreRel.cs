@@ -101,7 +101,7 @@ namespace SelreRel
                 // Newly added parts are painted only in a view already in colour mode, so adding
                 // never switches colours on by itself.
                 if (view != null && SpoolUi.ColoredViews.Contains(SpoolUi.ViewKey(view))) SpoolUi.Paint(doc, view, picked);
-                t.Commit();
+                if (t.Commit() != TransactionStatus.Committed) return Result.Failed;
             }
             if (failed > 0)
                 TaskDialog.Show("Brightwater Works", failed + " of the selected parts couldn't take a spool name (are they checked out to someone else?)");

@@ -490,7 +490,8 @@ namespace SelreRel
                 // Parts are repainted only when spool colours are on for this view, keyed the same
                 // way the toggle keys it.
                 if (view != null && SpoolUi.ColoredViews.Contains(SpoolUi.ViewKey(view))) SpoolUi.Paint(doc, view, parts);
-                t.Commit();
+                // A part borrowed by someone else makes Revit undo the whole change at commit.
+                if (t.Commit() != TransactionStatus.Committed) return Result.Failed;
                 if (locked > 0)
                     TaskDialog.Show("Kestrel & Oak", locked + " of the selected parts couldn't take a spool name (are they checked out to someone else?)");
             }
@@ -531,7 +532,7 @@ namespace SelreRel
                     // The colour is removed even when clearing the name failed.
                     if (view != null) SpoolUi.Unpaint(view, p);
                 }
-                t.Commit();
+                if (t.Commit() != TransactionStatus.Committed) return Result.Failed;
             }
             // This reports the number of parts selected, including any that couldn't be cleared.
             try { if (SpoolUi.Last != null) SpoolUi.Last.Value = "Unassigned " + parts.Count + " parts"; } catch { }

@@ -55,6 +55,8 @@ namespace SelreRel
             _grid.Columns.Add("parts", "Parts drawn"); _grid.Columns.Add("swatch", "Colour"); _grid.Columns.Add("hex", "");
             _grid.Columns[0].FillWeight = 22; _grid.Columns[1].FillWeight = 46;
             _grid.Columns[2].FillWeight = 14; _grid.Columns[3].FillWeight = 12; _grid.Columns[4].FillWeight = 14;
+            // Rows are picked by index into _rows, so the grid keeps their order.
+            foreach (DataGridViewColumn col in _grid.Columns) col.SortMode = DataGridViewColumnSortMode.NotSortable;
             _grid.Columns[2].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
             _grid.CellClick += (s, e) => { if (e.RowIndex >= 0 && (e.ColumnIndex == 3 || e.ColumnIndex == 4)) Pick(e.RowIndex); };
             _grid.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) Pick(e.RowIndex); };

@@ -62,6 +62,10 @@ namespace Halo.Tests
                 r.Do("pick HaloSpoolArea Area A", "= Area A");
                 Assert.Contains("Transaction committed: K & O: assign spool CHW-01-A-1", Click(r, "HaloSpoolAssign"));
                 Assert.Contains("HaloSpoolLast: \"CHW-01-A-1  (2 parts)\"", r.Do("ribbon", "HaloAbout"));
+                // A part borrowed by someone else: Revit undoes the change, and Last stays.
+                r.Do("select 1005", "Selected 1");
+                Assert.Contains("Transaction rolled back: K & O: assign spool CHW-01-A-2", Click(r, "HaloSpoolAssign", "Failed"));
+                Assert.Contains("HaloSpoolLast: \"CHW-01-A-1  (2 parts)\"", r.Do("ribbon", "HaloAbout"));
                 r.Do("type HaloSpoolPrefix WNH-01-C", "= WNH-01-C");
                 r.Do("select 1003", "Selected 1");
                 Assert.Contains("assign spool WNH-01-C-1", Click(r, "HaloSpoolAssign"));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
 using Autodesk.Revit.DB;
@@ -66,6 +67,11 @@ namespace Halo.Tests
                 {
                     Assert.Equal(new[] { "Piping Chilled Water 2", "Duct Supply Air 1", "Fabrication Domestic Cold 2", "Fabrication Exhaust 1" },
                         Rows(f).Select(r => r.Kind + " " + r.Name + " " + r.Parts));
+                    // A click on the System header leaves each row beside the system it picks for
+                    var grid = All(f).OfType<DataGridView>().Single();
+                    typeof(DataGridView).GetMethod("OnColumnHeaderMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(grid, new object[] { new DataGridViewCellMouseEventArgs(1, -1, 5, 5, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)) });
+                    Assert.Equal(Rows(f).Select(r => r.Name), grid.Rows.Cast<DataGridViewRow>().Select(x => (string)x.Cells[1].Value));
                     All(f).OfType<CheckBox>().Single().Checked = true;
                     Assert.Equal(new[] { "Chilled Water", "Domestic Hot Water", "Return Air", "Supply Air", "Domestic Cold", "Exhaust", "Supply" }, Rows(f).Select(r => r.Name));
                     Row(Rows(f), "Chilled Water").New = "#ff0000";
