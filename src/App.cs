@@ -321,7 +321,7 @@ namespace SelreRel
 
             // Reopen with whichever link worksets came up closed.
             List<WorksetId> closedWorksets = ClosedLinkWorksets(doc);
-            List<WorksetId> still = new List<WorksetId>();
+            List<WorksetId> stillClosed = new List<WorksetId>();
             if (closedWorksets.Count > 0)
             {
                 Write("DETAIL", "Opening the links' worksets",
@@ -335,17 +335,17 @@ namespace SelreRel
 
                 // Only worksets still closed after the reopen matter from here. If nothing was
                 // closed at first, this stays empty, and no links are skipped.
-                still = ClosedLinkWorksets(doc);
+                stillClosed = ClosedLinkWorksets(doc);
             }
 
             // Links on a workset that's still closed are skipped and named.
-            string nill = "";
+            string notReloaded = "";
             // Nested links belong to another model and can't be reloaded from here, so they are
             // ignored in every count.
             HashSet<ElementId> excluded = new HashSet<ElementId>(
                 new FilteredElementCollector(doc).OfClass(typeof(RevitLinkType))
                     .Cast<RevitLinkType>()
-                    .Where(t => !t.IsNestedLink && still.Contains(t.WorksetId))
+                    .Where(t => !t.IsNestedLink && stillClosed.Contains(t.WorksetId))
                     .Select(t => t.Id));
 
             if (excluded.Count > 0)
@@ -355,7 +355,7 @@ namespace SelreRel
                     .Select(t => t.Name + " (workset " + WorksetName(doc, t.WorksetId) + ")");
 
                 Write("LOG", "Revit kept these link worksets closed, so these links weren't reloaded: " + string.Join(", ", names));
-                nill = ". Not reloaded (workset stays closed in Revit): " + string.Join(", ", names);
+                notReloaded = ". Not reloaded (workset stays closed in Revit): " + string.Join(", ", names);
             }
 
             List<RevitLinkType> links = new FilteredElementCollector(doc).OfClass(typeof(RevitLinkType))
@@ -428,7 +428,7 @@ namespace SelreRel
 
             // The link count here includes links that were skipped or left unloaded. The details
             // field splits them out.
-            Write("RESULT", "ok", modelName + " synced with " + links.Count + " link" + (links.Count == 1 ? "" : "s") + " loaded" + nill,
+            Write("RESULT", "ok", modelName + " synced with " + links.Count + " link" + (links.Count == 1 ? "" : "s") + " loaded" + notReloaded,
                 "links=" + links.Count + ";relinked=" + relinked + ";reloaded=" + reloaded + ";unloaded=" + left.Count + ";skipped=" + excluded.Count);
         }
 
@@ -480,12 +480,12 @@ namespace SelreRel
             catch (Autodesk.Revit.Exceptions.InternalException ex)
             {
                 Write("LOG", "Revit refused to open it (" + Clean(ex.Message) + "); trying again with all worksets open");
-                OpenOptions everything = new OpenOptions();
-                WorksetConfiguration all2 = new WorksetConfiguration(WorksetConfigurationOption.CloseAllWorksets);
-                if (alsoOpen.Count > 0) all2.Open(alsoOpen);
-                everything.SetOpenWorksetsConfiguration(all2);
-                everything.Audit = false;
-                return app.OpenDocumentFile(mp, everything, new DefaultOpenFromCloudCallback());
+                OpenOptions retryOptions = new OpenOptions();
+                WorksetConfiguration retryConfig = new WorksetConfiguration(WorksetConfigurationOption.CloseAllWorksets);
+                if (alsoOpen.Count > 0) retryConfig.Open(alsoOpen);
+                retryOptions.SetOpenWorksetsConfiguration(retryConfig);
+                retryOptions.Audit = false;
+                return app.OpenDocumentFile(mp, retryOptions, new DefaultOpenFromCloudCallback());
             }
         }
 
@@ -683,13 +683,13 @@ namespace SelreRel
 
                 // Up to 200 imports.
                 List<string> imports = new List<string>();
-                foreach (Element e in new FilteredElementCollector(doc).OfClass(typeof(ImportInstance)).Cast<ImportInstance>().Take(200))
+                foreach (ImportInstance e in new FilteredElementCollector(doc).OfClass(typeof(ImportInstance)).Cast<ImportInstance>().Take(200))
                 {
                     string cat = "";
                     try { cat = e.Category != null ? e.Category.Name : e.Name; } catch { }
                     bool vo = false;
                     try { vo = e.ViewSpecific; } catch { }
-                    imports.Add("{\"name\":" + Js(cat) + ",\"linked\":" + (((ImportInstance)e).IsLinked ? "true" : "false")
+                    imports.Add("{\"name\":" + Js(cat) + ",\"linked\":" + (e.IsLinked ? "true" : "false")
                         + ",\"view_only\":" + (vo ? "true" : "false") + "}");
                 }
 
@@ -863,12 +863,12 @@ namespace SelreRel
 
                 // Any path not on C: counts as a network location. That includes other local drive
                 // letters.
-                bool rep = where != "cloud" && where != "" && !where.StartsWith("C:", StringComparison.OrdinalIgnoreCase);
+                bool onNetwork = where != "cloud" && where != "" && !where.StartsWith("C:", StringComparison.OrdinalIgnoreCase);
                 // State is decided in order: a loaded link is "loaded" wherever it lives, then
                 // cloud, then network, then unloaded. Anything left is "missing".
                 string state = st == LinkedFileStatus.Loaded ? "loaded"
                     : where == "cloud" ? "acc"
-                    : rep ? "network"
+                    : onNetwork ? "network"
                     : st == LinkedFileStatus.Unloaded ? "unloaded" : "missing";
 
                 // ACC and unloaded links are in the link count but in none of these three totals.
@@ -1086,7 +1086,7 @@ namespace SelreRel
             // through N, and an exception also becomes null.
             b.Append(",\"cl_len\":").Append(TryN(() => p.CenterlineLength * 12));
             b.Append(",\"weight\":").Append(TryN(() => p.Weight));
-            b.Append(",\"origin\":").Append(Pt(Try2(() => p.Origin)));
+            b.Append(",\"origin\":").Append(Pt(TryPoint(() => p.Origin)));
 
             // Where it is, so elements can be found and placed out of the model itself.
             BoundingBoxXYZ bb = null; try { bb = p.get_BoundingBox(null); } catch { }
@@ -1115,8 +1115,8 @@ namespace SelreRel
                         // not round or unreadable.
                         try { if (c.Shape == ConnectorProfileType.Round) rad = c.Radius * 12; } catch { }
 
-                        conns.Add("{\"o\":" + Pt(Try2(() => c.Origin))
-                            + ",\"d\":" + Dir(Try2(() => c.CoordinateSystem.BasisZ))
+                        conns.Add("{\"o\":" + Pt(TryPoint(() => c.Origin))
+                            + ",\"d\":" + Dir(TryPoint(() => c.CoordinateSystem.BasisZ))
                             + ",\"r\":" + N(rad)
                             + ",\"end\":" + Js(end)
                             + ",\"linked\":" + TryB(() => c.IsConnected) + "}");
@@ -1280,7 +1280,7 @@ namespace SelreRel
         /// </summary>
         static string Try(Func<string> f) { try { return f() ?? ""; } catch { return ""; } }
         static T TryGet<T>(Func<T> f, T fallback) { try { return f(); } catch { return fallback; } }
-        static XYZ Try2(Func<XYZ> f) { try { return f(); } catch { return null; } }
+        static XYZ TryPoint(Func<XYZ> f) { try { return f(); } catch { return null; } }
         /// <summary>
         /// TryB returns JSON text: "true", "false", or "null" when the call throws. Callers compare
         /// against those strings.
@@ -1521,11 +1521,11 @@ namespace SelreRel
                 // "Unresolved References" takes its second command link; other task dialogs
                 // are closed, and message boxes get OK.
                 if (td != null && (e.DialogId ?? "").IndexOf("Unresolved_References", StringComparison.OrdinalIgnoreCase) >= 0)
-                    e.OverrideResult(1002); // TaskDialogResult.CommandLink2
+                    e.OverrideResult((int)TaskDialogResult.CommandLink2);
                 else if (td != null)
-                    e.OverrideResult(8);    // TaskDialogResult.Close
+                    e.OverrideResult((int)TaskDialogResult.Close);
                 else
-                    e.OverrideResult(1);    // MessageBoxResult.OK
+                    e.OverrideResult((int)System.Windows.Forms.DialogResult.OK);
             }
             catch (Exception ex)
             {
