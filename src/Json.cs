@@ -65,7 +65,7 @@ namespace SelreRel
             // X.
             if (s.Length - i >= 4 && s.Substring(i, 4) == "true") { i += 4; return true; }
             if (s.Length - i >= 5 && s.Substring(i, 5) == "false") { i += 5; return false; }
-            if (s.Length - i >= 4 && s.Substring(i, 4) == "null") { i += 4; return (object)null; }
+            if (s.Length - i >= 4 && s.Substring(i, 4) == "null") { i += 4; return null; }
             int start = i;
             while (i < s.Length && "+-0123456789.eE".IndexOf(s[i]) >= 0) i++;
             if (start == i) throw new FormatException("bad JSON at " + i);

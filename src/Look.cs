@@ -140,13 +140,13 @@ namespace SelreRel
         public static string Rules(Document doc, ElementFilter ef)
         {
             if (ef == null) return "null";
-            var log = ef as ElementLogicalFilter;
-            if (log != null)
+            var logical = ef as ElementLogicalFilter;
+            if (logical != null)
             {
                 // Logical filters nest, so this recurses. The result is {"or":[...]} or
                 // {"and":[...]}, and each child is either another logical node or a rule array.
-                var sub = log.GetFilters().Select(x => Rules(doc, x));
-                return "{" + Js(log is LogicalOrFilter ? "or" : "and") + ":[" + string.Join(",", sub) + "]}";
+                var sub = logical.GetFilters().Select(x => Rules(doc, x));
+                return "{" + Js(logical is LogicalOrFilter ? "or" : "and") + ":[" + string.Join(",", sub) + "]}";
             }
             var pf = ef as ElementParameterFilter;
             // Filters that are neither logical nor parameter-based are reported by their class

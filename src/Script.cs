@@ -31,8 +31,8 @@ namespace SelreRel
             + "using Autodesk.Revit.DB.Plumbing; using Autodesk.Revit.DB.Electrical; "
             + "using Autodesk.Revit.DB.Structure; using Autodesk.Revit.UI; "
             + "using Autodesk.Revit.UI.Selection; using SelreRel;\n";
-        static readonly Dictionary<string, System.Reflection.MethodInfo> Cache
-            = new Dictionary<string, System.Reflection.MethodInfo>();
+        static readonly Dictionary<string, MethodInfo> Cache
+            = new Dictionary<string, MethodInfo>();
         public const string Language
             = "C# 5 (Revit 2023/2024: no $\"\" strings, no ?. , no => members, "
             + "no nameof, no out var)";
@@ -66,7 +66,7 @@ namespace SelreRel
             object result = null;
             Reply r;
             if (write)
-                r = Ops.Change(doc, J.S(a, "title", "Claude: script"), best =>
+                r = Ops.Change(doc, J.S(a, "title", "Claude: script"), reply =>
                     result = run.Invoke(null, new object[] { app, ui, doc, log }));
             else r = new Reply { Json = "null" };
             if (!write)

@@ -84,7 +84,7 @@ namespace SelreRel
 
                 // Quantify the view: a grouped category tally ("57 walls, 9 doors"), so
                 // later versions can be compared with a number.
-                var tally = new System.Collections.Generic.Dictionary<string, int>();
+                var tally = new Dictionary<string, int>();
                 try
                 {
                     // Collecting with the view's id limits the count to elements visible in this

@@ -70,20 +70,20 @@ namespace SelreRel
             viewPanel.AddItem(Button("HaloSystemColors", "System\nColors", "SelreRel.SystemColors", "syscolors", "Give each piping system, duct system and fabrication service drawn in this model its own colour.", "Piping and duct systems get a \"Halo - …\" material and line colour; fabrication services get a view filter in this view (or its view template). Save the colours as the company standard (OneDrive › Halo Software) and load them into any model. One step in Undo."));
 
             // ---- K & O ----
-            var last_panel = app.CreateRibbonPanel(Tab, Tab);
+            var tabPanel = app.CreateRibbonPanel(Tab, Tab);
             // A missing file or key reads as "", which isn't "1", so Stay starts off.
             StayOn = (ReadSetting("stay") ?? "0") == "1";
-            Stay = last_panel.AddItem(Button("HaloStay", "Stay on\nK & O", "SelreRel.StayOnHalo", StayOn ? "stay_on" : "stay_off",
+            Stay = tabPanel.AddItem(Button("HaloStay", "Stay on\nK & O", "SelreRel.StayOnHalo", StayOn ? "stay_on" : "stay_off",
                 "Keep the K & O tab open while you select.",
                 "Revit normally jumps to Modify | Fabrication Pipework each time you select. With this on, the K & O tab comes back to the front so you can keep assigning spools. Click again to turn it off.")) as PushButton;
-            last_panel.AddItem(Button("HaloShowClaude", "Show\nClaude", "SelreRel.ShowClaude", "claude",
+            tabPanel.AddItem(Button("HaloShowClaude", "Show\nClaude", "SelreRel.ShowClaude", "claude",
                 "Save what you're looking at for Claude: a picture of the view, its settings and filters, and the selected elements.",
                 "Saved to OneDrive › Halo Software › Claude › Snapshots. Nothing in the model changes."));
-            Link.EditButton = last_panel.AddItem(Button("HaloClaudeEdit", "Claude\nLook Only", "SelreRel.ClaudeEdit", "claude_edit_off",
+            Link.EditButton = tabPanel.AddItem(Button("HaloClaudeEdit", "Claude\nLook Only", "SelreRel.ClaudeEdit", "claude_edit_off",
                 "Whether Claude desktop on this PC may change this model.",
                 "Look Only: Claude can see views, elements and pictures, select and zoom. Can Edit: Claude can also change the model; each change is one step in Undo named \"Claude: …\". Claude never saves, syncs or closes models.")) as PushButton;
             Link.ShowEdit();
-            last_panel.AddItem(Button("HaloAbout", "About", "SelreRel.AboutHalo", "about", "The Kestrel & Oak add-in: version and what's on this tab."));
+            tabPanel.AddItem(Button("HaloAbout", "About", "SelreRel.AboutHalo", "about", "The Kestrel & Oak add-in: version and what's on this tab."));
 
             ShowStay();
             // Stay on K & O: note what the user asked for on every selection change, then bring the tab
