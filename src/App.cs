@@ -669,7 +669,7 @@ namespace SelreRel
                     if (c == "(no category)")
                     {
                         string kind = e.GetType().Name;
-                        uncat[kind] = uncat.TryGetValue(kind, out int n2) ? n2 + 1 : 1;
+                        uncat[kind] = uncat.TryGetValue(kind, out int kindCount) ? kindCount + 1 : 1;
                     }
                     if (e is DirectShape) directShapes++;
                 }
@@ -1387,8 +1387,7 @@ namespace SelreRel
             foreach (View v in views.Take(400))
             {
                 var use = new List<View>();
-                View tpl = v.ViewTemplateId != ElementId.InvalidElementId
-                    && doc.GetElement(v.ViewTemplateId) is View ? doc.GetElement(v.ViewTemplateId) as View : null;
+                View tpl = v.ViewTemplateId != ElementId.InvalidElementId ? doc.GetElement(v.ViewTemplateId) as View : null;
                 if (tpl != null) use.Add(tpl);
                 use.Add(v);
 

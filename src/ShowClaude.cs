@@ -98,7 +98,7 @@ namespace SelreRel
                         string catName = e.Category.Name;
                         // A missing key starts at 1, an existing one goes up by one; two
                         // categories with the same display name share a single count.
-                        tally[catName] = tally.TryGetValue(catName, out int n0) ? n0 + 1 : 1;
+                        tally[catName] = tally.TryGetValue(catName, out int count) ? count + 1 : 1;
                     }
                 }
                 catch { /* a counting glitch must not lose the snapshot */ }
